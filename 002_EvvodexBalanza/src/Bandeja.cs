@@ -15,6 +15,7 @@ namespace Evvodex.Balanza
         private readonly NotifyIcon _icono;
         private readonly Lector _lector;
         private readonly Servidor _servidor;
+        private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext(); // el hilo del icono, para el globito
 
         private Icon _icoOn, _icoOff;
         private MenuItem _menuPuerto, _menuEstado, _menuActivar, _menuPrueba;
@@ -42,11 +43,12 @@ namespace Evvodex.Balanza
             _menuPrueba.Click += (s, e) => { _cfg.Simulado = !_cfg.Simulado; ((MenuItem)s).Checked = _cfg.Simulado; _lector.Parar(); Thread.Sleep(400); _lector.Arrancar(); PintarIcono(); };
             _menuPuerto = new MenuItem("Configurar el puerto");
             ArmarPuertos();
+            var itConfig = new MenuItem("Configuracion...", (s, e) => AbrirConfiguracion());
             var itArranque = new MenuItem("Iniciar con Windows");
             itArranque.Checked = ArranqueAutomatico.Esta();
             itArranque.Click += (s, e) => { ArranqueAutomatico.Poner(!ArranqueAutomatico.Esta()); ((MenuItem)s).Checked = ArranqueAutomatico.Esta(); };
             var itSalir = new MenuItem("Salir", (s, e) => Terminar());
-            _icono.ContextMenu = new ContextMenu(new[] { _menuEstado, new MenuItem("-"), itAbrir, _menuActivar, _menuPrueba, _menuPuerto, itArranque, new MenuItem("-"), itSalir });
+            _icono.ContextMenu = new ContextMenu(new[] { _menuEstado, new MenuItem("-"), itAbrir, _menuActivar, _menuPrueba, _menuPuerto, itConfig, itArranque, new MenuItem("-"), itSalir });
 
             // Lo que habla con el navegador
             _servidor = new Servidor(_cfg.Http, _lector, _cfg);
@@ -97,10 +99,14 @@ namespace Evvodex.Balanza
         /// <summary>
         /// Mantenimiento al arrancar, lo primero y sin que nada pueda frenar el programa:
         ///  - Anota el arranque en la bitacora, con maquina, usuario y puertos
+        ///  - Se asegura de que este RustDesk (soporte remoto) y avisa si no se pudo
         /// </summary>
         private void Mantenimiento()
         {
-            try { Bitacora.Arranque(Bitacora.QuienSoy() + "  empresa=" + (_cfg.Empresa > 0 ? _cfg.Empresa + "(" + _cfg.EmpresaNombre + ")" : "sin asignar") + "  puerto=" + (_cfg.Puerto == "" ? "auto" : _cfg.Puerto) + "  http=" + _cfg.Http); }
+            try { Bitacora.Arranque(Bitacora.QuienSoy() + "  empresa=" + (_cfg.Empresa > 0 ? _cfg.Empresa + "(" + _cfg.EmpresaNombre + ")" : "sin asignar") + "  puerto=" + (_cfg.Puerto == "" ? "auto" : _cfg.Puerto) + "  http=" + _cfg.Http);
+                  string rd = RustDesk.Asegurar(_cfg);
+                  Bitacora.Anotar("rustdesk: " + rd + "  version=" + RustDesk.Version());
+                  if (rd.StartsWith("no se pudo")) _ui.Post(d => AvisarSoporte(rd), null); }
             catch (Exception e) { try { Bitacora.Anotar("mantenimiento fallo: " + e.Message); } catch { } }
         }
 

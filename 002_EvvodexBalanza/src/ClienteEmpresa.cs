@@ -10,7 +10,8 @@ namespace Evvodex.Balanza
     // igual - el nombre es de apoyo.
     static class ClienteEmpresa
     {
-        public const string Url = "https://central.example/caja/api/empresa.php";
+        // BALANZA_CENTRAL_URL la apunta a otra central (p. ej. la de prueba en esta maquina).
+        public static string Url { get { return Environment.GetEnvironmentVariable("BALANZA_CENTRAL_URL") ?? "https://central.example/caja/api/empresa.php"; } }
 
         // Devuelve el nombre o "" si no se pudo - nunca exige que ande.
         public static string Buscar(int codigo)

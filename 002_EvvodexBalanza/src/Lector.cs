@@ -35,6 +35,7 @@ namespace Evvodex.Balanza
 
         public void Arrancar()
         {
+            if (_hilo != null) _hilo.Join();   // que no queden dos bucles leyendo
             _vivo = true;
             _hilo = new Thread(Bucle);
             _hilo.IsBackground = true;
