@@ -1,5 +1,5 @@
+using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Evvodex.Balanza.Pruebas
@@ -7,22 +7,21 @@ namespace Evvodex.Balanza.Pruebas
     public class ServidorPruebas
     {
         // Como lo arma Bandeja: el servidor sobre el lector, los dos con los mismos ajustes.
-        static Servidor Arrancar(Ajustes cfg, out Lector lector)
+        static void ConServicio(Ajustes cfg, Action<Lector> prueba)
         {
-            lector = new Lector(cfg);
+            var lector = new Lector(cfg);
             var srv = new Servidor(cfg.Http, lector, cfg);
             srv.Arrancar();
             lector.Arrancar();
-            return srv;
+            try { prueba(lector); }
+            finally { srv.Parar(); lector.Parar(); }
         }
 
         [Fact]
         public void ContestaHolaPesoDePruebaYRutaDesconocida()
         {
             var cfg = new Ajustes { Simulado = true, Http = Ayuda.PuertoLibre() };
-            Lector lector;
-            var srv = Arrancar(cfg, out lector);
-            try
+            ConServicio(cfg, lector =>
             {
                 Assert.StartsWith("{\"ok\":true,", Ayuda.Pedir(cfg.Http, "/hola"));
                 Ayuda.Esperar(() => lector.HayPeso);
@@ -30,23 +29,19 @@ namespace Evvodex.Balanza.Pruebas
                 Assert.Contains("\"hayPeso\":true", peso);
                 Assert.Contains("\"puerto\":\"SIMULADO\"", peso);
                 Assert.Equal("{\"ok\":false,\"error\":\"ruta desconocida\"}", Ayuda.Pedir(cfg.Http, "/nada"));
-            }
-            finally { srv.Parar(); lector.Parar(); }
+            });
         }
 
         [Fact]
         public void LaPaginaLlenaTodoYMarcaElPuertoGuardado()
         {
             var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre() };
-            Lector lector;
-            var srv = Arrancar(cfg, out lector);
-            try
+            ConServicio(cfg, lector =>
             {
                 string html = Ayuda.Pedir(cfg.Http, "/");
                 Assert.DoesNotMatch("__[A-Z_]+__", html);
                 Assert.Contains("<option value=\"/dev/ttyBAL\" selected>", html);
-            }
-            finally { srv.Parar(); lector.Parar(); }
+            });
         }
 
         [Fact]
@@ -55,15 +50,12 @@ namespace Evvodex.Balanza.Pruebas
             var cfg = new Ajustes { Red = true, Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre() };
             cfg.Guardar();
             string antes = File.ReadAllText(Ajustes.Ruta());
-            Lector lector;
-            var srv = Arrancar(cfg, out lector);
-            try
+            ConServicio(cfg, lector =>
             {
                 Assert.Equal("{\"ok\":false,\"error\":\"usuario o clave incorrectos\"}",
                     Ayuda.Pedir(cfg.Http, "/guardar?puerto=COM9&red=0&usuario=admin&clave=otra"));
                 Assert.Equal(antes, File.ReadAllText(Ajustes.Ruta()));
-            }
-            finally { srv.Parar(); lector.Parar(); }
+            });
         }
 
         // Desde la pagina: pasa a modo prueba y vuelve; al volver no deben seguir llegando pesos inventados.
@@ -71,9 +63,7 @@ namespace Evvodex.Balanza.Pruebas
         public void GuardarEntraYSaleDelModoPrueba()
         {
             var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre() };
-            Lector lector;
-            var srv = Arrancar(cfg, out lector);
-            try
+            ConServicio(cfg, lector =>
             {
                 Assert.StartsWith("{\"ok\":true", Ayuda.Pedir(cfg.Http, "/guardar?puerto=%2Fdev%2FttyBAL&simulado=1"));
                 Ayuda.Esperar(() => lector.HayPeso);
@@ -84,8 +74,7 @@ namespace Evvodex.Balanza.Pruebas
                 System.Threading.Thread.Sleep(2500);
                 Assert.Equal(cuando, lector.Cuando);
                 Assert.Contains("\"puerto\":\"/dev/ttyBAL\"", Ayuda.Pedir(cfg.Http, "/estado"));
-            }
-            finally { srv.Parar(); lector.Parar(); }
+            });
         }
     }
 }
