@@ -23,15 +23,19 @@ namespace Evvodex.Balanza.Pruebas
             return p;
         }
 
-        /// <summary>GET a 127.0.0.1; reintenta mientras el servidor recien arrancado no escucha.</summary>
-        public static string Pedir(int puerto, string ruta)
+        /// <summary>GET a 127.0.0.1; reintenta mientras el servidor recien arrancado no escucha.
+        /// 'sitio': el Sec-Fetch-Site que pone el navegador (null = no lo pide un navegador).</summary>
+        public static string Pedir(int puerto, string ruta, string sitio = null)
         {
             for (int i = 0; ; i++)
             {
                 try
                 {
                     using (var wc = new WebClient { Encoding = Encoding.UTF8 })
+                    {
+                        if (sitio != null) wc.Headers["Sec-Fetch-Site"] = sitio;
                         return wc.DownloadString("http://127.0.0.1:" + puerto + ruta);
+                    }
                 }
                 catch (WebException) when (i < 20) { Thread.Sleep(100); }
             }

@@ -59,17 +59,22 @@ namespace Evvodex.Balanza.Pruebas
         }
 
         // Desde la pagina: pasa a modo prueba y vuelve; al volver no deben seguir llegando pesos inventados.
+        // Otra pagina abierta en el navegador no puede cambiar nada; lo que no se manda queda como estaba.
         [Fact]
         public void GuardarEntraYSaleDelModoPrueba()
         {
-            var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre() };
+            var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre(), Clave = "se\\creta" };
             ConServicio(cfg, lector =>
             {
-                Assert.StartsWith("{\"ok\":true", Ayuda.Pedir(cfg.Http, "/guardar?puerto=%2Fdev%2FttyBAL&simulado=1"));
+                Assert.Equal("{\"ok\":false,\"error\":\"pedido desde otra pagina\"}",
+                    Ayuda.Pedir(cfg.Http, "/guardar?puerto=COM9&red=1", "same-site"));
+                Assert.False(cfg.Red);
+                Assert.StartsWith("{\"ok\":true", Ayuda.Pedir(cfg.Http, "/guardar?puerto=%2Fdev%2FttyBAL&simulado=1", "same-origin"));
                 Ayuda.Esperar(() => lector.HayPeso);
                 Assert.Contains("\"simulado\":true", Ayuda.Pedir(cfg.Http, "/estado"));
+                Assert.Equal("se\\creta", Ajustes.Leer().Clave);
 
-                Ayuda.Pedir(cfg.Http, "/guardar?puerto=%2Fdev%2FttyBAL&simulado=0");
+                Ayuda.Pedir(cfg.Http, "/guardar?simulado=0");
                 long cuando = lector.Cuando;
                 System.Threading.Thread.Sleep(2500);
                 Assert.Equal(cuando, lector.Cuando);

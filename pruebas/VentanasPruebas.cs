@@ -40,6 +40,8 @@ namespace Evvodex.Balanza.Pruebas
                 .GetValue(bandeja)).ContextMenu.MenuItems.Cast<MenuItem>();
             try
             {
+                // Un error largo tambien se ve en el menu (el texto del icono no pasa de 63)
+                Ayuda.Esperar(() => menu.First().Text.StartsWith("No se pudo abrir /dev/ttyBAL"));
                 // El mantenimiento del arranque anota como quedo RustDesk.
                 Ayuda.Esperar(() => File.Exists(Bitacora.Archivo()) && System.Text.RegularExpressions.Regex.IsMatch(
                     File.ReadAllText(Bitacora.Archivo()).Substring((int)largo), "rustdesk: (ya estaba|falta \\(instalacion desactivada\\))  version="));

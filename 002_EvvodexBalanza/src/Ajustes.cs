@@ -75,8 +75,8 @@ namespace Evvodex.Balanza
                     + "  \"empresa\": " + Empresa + ",\n"
                     + "  \"empresaNombre\": \"" + (EmpresaNombre ?? "").Replace("\\", "\\\\").Replace("\"", "'") + "\",\n"
                     + "  \"red\": " + (Red ? "true" : "false") + ",\n"
-                    + "  \"usuario\": \"" + (Usuario ?? "admin").Replace("\"", "'") + "\",\n"
-                    + "  \"clave\": \"" + (Clave ?? "admin").Replace("\"", "'") + "\"\n"
+                    + "  \"usuario\": \"" + (Usuario ?? "admin").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
+                    + "  \"clave\": \"" + (Clave ?? "admin").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"\n"
                     + "}\n";
                 File.WriteAllText(Ruta(), t, new UTF8Encoding(false));
             }

@@ -141,14 +141,14 @@ namespace Evvodex.Balanza
                     var pUe = p;
                     var it = new MenuItem(pUe, (s, e) => {
                         _cfg.Puerto = pUe; _cfg.Guardar();
-                        _lector.Parar(); Thread.Sleep(400); _lector.Arrancar();
+                        _lector.Parar(); Thread.Sleep(400); _lector.Arrancar(); ArmarPuertos();
                     });
                     it.Checked = (string.Compare(pUe, _cfg.Puerto, true) == 0);
                     _menuPuerto.MenuItems.Add(it);
                 }
                 var auto = new MenuItem("Detectar solo", (s, e) => {
                     _cfg.Puerto = ""; _cfg.Guardar();
-                    _lector.Parar(); Thread.Sleep(400); _lector.Arrancar();
+                    _lector.Parar(); Thread.Sleep(400); _lector.Arrancar(); ArmarPuertos();
                 });
                 auto.Checked = (_cfg.Puerto == "");
                 _menuPuerto.MenuItems.Add(new MenuItem("-"));
@@ -165,9 +165,10 @@ namespace Evvodex.Balanza
                 string txt = conectada
                     ? (_lector.HayPeso ? _lector.Peso.ToString("0.000", CultureInfo.InvariantCulture) + " kg  (" + _lector.Puerto + ")" : "Conectada en " + _lector.Puerto)
                     : (_lector.Error != "" ? _lector.Error : "Buscando la balanza...");
-                if (txt.Length > 63) txt = txt.Substring(0, 60) + "...";
+                if (txt.Length > 45) txt = txt.Substring(0, 42) + "...";   // con "Balanza EVVODEX - " no pasa de 63
                 _icono.Text = "Balanza EVVODEX - " + txt;
                 if (_menuEstado != null) _menuEstado.Text = txt;
+                _menuActivar.Text = _lector.Activo ? "Desactivar la balanza" : "Activar la balanza";
             }
             catch { }
         }

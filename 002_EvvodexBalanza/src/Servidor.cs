@@ -45,7 +45,7 @@ namespace Evvodex.Balanza
                 _tcp = new TcpListener(_cfg.Red ? IPAddress.Any : IPAddress.Loopback, _puerto);
                 _tcp.Start();
             }
-            catch { return; }
+            catch (Exception e) { Bitacora.Anotar("servidor: no se pudo escuchar en el puerto " + _puerto + ": " + e.Message); return; }
 
             while (_vivo)
             {
@@ -104,8 +104,9 @@ namespace Evvodex.Balanza
                         html = _lector.EstadoJson();
                     else if (ruta == "/estado")
                         html = _lector.EstadoJson();
-                    else if (ruta == "/guardar")
-                        html = GuardarDesdeUrl(consulta);
+                    else if (ruta == "/guardar")   // lo que manda el navegador desde otra pagina (Sec-Fetch-Site) no cambia nada
+                        html = System.Text.RegularExpressions.Regex.IsMatch(pedido, @"\nSec-Fetch-Site: *(same-site|cross-site)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                            ? "{\"ok\":false,\"error\":\"pedido desde otra pagina\"}" : GuardarDesdeUrl(consulta);
                     else if (ruta == "/hola")
                         html = "{\"ok\":true,\"app\":\"ixvavan\",\"version\":\"1.0\"}";
                     else
@@ -135,7 +136,7 @@ namespace Evvodex.Balanza
         {
             try
             {
-                string puerto = "";
+                string puerto = _cfg.Puerto;
                 int baudios = _cfg.Baudios;
                 string usuario = "";
                 string clave = "";
@@ -228,7 +229,7 @@ namespace Evvodex.Balanza
                         string t = d.ToString();
                         if (t.StartsWith("127.")) continue;
                         if (t.StartsWith("192.168.") || t.StartsWith("10.") || t.StartsWith("172.16.") || t.StartsWith("172.17.")
-                            || t.StartsWith("172.18.") || t.StartsWith("172.19.") || t.StartsWith("172.2") || t.StartsWith("172.3"))
+                            || t.StartsWith("172.18.") || t.StartsWith("172.19.") || (t.StartsWith("172.2") && t[6] == '.') || t.StartsWith("172.30.") || t.StartsWith("172.31."))
                         {
                             ip = t; break;
                         }
