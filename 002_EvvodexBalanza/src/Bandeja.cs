@@ -138,12 +138,11 @@ namespace Evvodex.Balanza
             {
                 foreach (string p in puertos)
                 {
-                    var pUe = p;
-                    var it = new MenuItem(pUe, (s, e) => {
-                        _cfg.Puerto = pUe; _cfg.Guardar();
+                    var it = new MenuItem(p, (s, e) => {
+                        _cfg.Puerto = p; _cfg.Guardar();
                         _lector.Parar(); Thread.Sleep(400); _lector.Arrancar(); ArmarPuertos();
                     });
-                    it.Checked = (string.Compare(pUe, _cfg.Puerto, true) == 0);
+                    it.Checked = (string.Compare(p, _cfg.Puerto, true) == 0);
                     _menuPuerto.MenuItems.Add(it);
                 }
                 var auto = new MenuItem("Detectar solo", (s, e) => {

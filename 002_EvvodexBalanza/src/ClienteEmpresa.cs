@@ -29,7 +29,7 @@ namespace Evvodex.Balanza
                 req.UserAgent = "EVVODEX-Balanza/1.0";
 
                 string cuerpo = "";
-                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (var resp = req.GetResponse())
                 using (var st = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     cuerpo = st.ReadToEnd();
 
@@ -56,9 +56,9 @@ namespace Evvodex.Balanza
             {
                 int i = json.IndexOf("\"" + clave + "\"");
                 if (i < 0) return "";
-                int dos = json.IndexOf(':', i);
-                if (dos < 0) return "";
-                int ini = json.IndexOf('"', dos + 1);
+                int dosPuntos = json.IndexOf(':', i);
+                if (dosPuntos < 0) return "";
+                int ini = json.IndexOf('"', dosPuntos + 1);
                 if (ini < 0) return "";
                 int fin = json.IndexOf('"', ini + 1);
                 if (fin < 0) return "";

@@ -141,7 +141,6 @@ namespace Evvodex.Balanza
         {
             "C:\\Program Files\\RustDesk\\rustdesk.exe",
             "C:\\Program Files (x86)\\RustDesk\\rustdesk.exe",
-            "C:\\Program Files\\RustDesk\\rustdesk.exe",
         };
     }
 }
