@@ -8,7 +8,7 @@ set -e
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 programa=${1:?use: arrancar.sh tec_balanza|config}
 make -s -C "$raiz/stubs"
-dotnet build -v q "$raiz/$([ "$programa" = config ] && echo 001 || echo 002)_EvvodexBalanza" >/dev/null
+dotnet build -v q "$raiz/$programa" >/dev/null
 mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
 cd "$raiz/bin"
 [ -f balanza.json ] || echo '{"rustdeskUrl": "http://127.0.0.1:30080/rustdesk.exe"}' > balanza.json
