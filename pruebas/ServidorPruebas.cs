@@ -63,7 +63,7 @@ namespace Evvodex.Balanza.Pruebas
         [Fact]
         public void GuardarEntraYSaleDelModoPrueba()
         {
-            var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre(), Clave = "se\\creta" };
+            var cfg = new Ajustes { Puerto = "/dev/ttyBAL", Http = Ayuda.PuertoLibre(), Clave = "se\\creta", Patron = "\"([0-9.]+)\"" };
             ConServicio(cfg, lector =>
             {
                 Assert.Equal("{\"ok\":false,\"error\":\"pedido desde otra pagina\"}",
@@ -73,6 +73,7 @@ namespace Evvodex.Balanza.Pruebas
                 Ayuda.Esperar(() => lector.HayPeso);
                 Assert.Contains("\"simulado\":true", Ayuda.Pedir(cfg.Http, "/estado"));
                 Assert.Equal("se\\creta", Ajustes.Leer().Clave);
+                Assert.Equal(cfg.Patron, Ajustes.Leer().Patron);
 
                 Ayuda.Pedir(cfg.Http, "/guardar?simulado=0");
                 long cuando = lector.Cuando;

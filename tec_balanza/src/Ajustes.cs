@@ -65,13 +65,13 @@ namespace Evvodex.Balanza
             try
             {
                 var t = "{\n"
-                    + "  \"puerto\": \"" + (Puerto ?? "").Replace("\\", "\\\\") + "\",\n"
+                    + "  \"puerto\": \"" + (Puerto ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
                     + "  \"baudios\": " + Baudios + ",\n"
                     + "  \"http\": " + Http + ",\n"
                     + "  \"automatico\": " + (Automatico ? "true" : "false") + ",\n"
-                    + "  \"patron\": \"" + (Patron ?? "").Replace("\\", "\\\\") + "\",\n"
+                    + "  \"patron\": \"" + (Patron ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
                     + "  \"instalarRustDesk\": " + (InstalarRustDesk ? "true" : "false") + ",\n"
-                    + "  \"rustdeskUrl\": \"" + (RustDeskUrl ?? "").Replace("\\", "\\\\") + "\",\n"
+                    + "  \"rustdeskUrl\": \"" + (RustDeskUrl ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
                     + "  \"empresa\": " + Empresa + ",\n"
                     + "  \"empresaNombre\": \"" + (EmpresaNombre ?? "").Replace("\\", "\\\\").Replace("\"", "'") + "\",\n"
                     + "  \"red\": " + (Red ? "true" : "false") + ",\n"
