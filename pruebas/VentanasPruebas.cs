@@ -41,7 +41,7 @@ namespace Evvodex.Balanza.Pruebas
             try
             {
                 // Un error largo tambien se ve en el menu (el texto del icono no pasa de 63)
-                Ayuda.Esperar(() => menu.First().Text.StartsWith("No se pudo abrir /dev/ttyBAL"));
+                Ayuda.Esperar(() => { Application.DoEvents(); return menu.First().Text.StartsWith("No se pudo abrir /dev/ttyBAL"); });
                 // El mantenimiento del arranque anota como quedo RustDesk.
                 Ayuda.Esperar(() => File.Exists(Bitacora.Archivo()) && System.Text.RegularExpressions.Regex.IsMatch(
                     File.ReadAllText(Bitacora.Archivo()).Substring((int)largo), "rustdesk: (ya estaba|falta \\(instalacion desactivada\\))  version="));

@@ -15,7 +15,7 @@ namespace Evvodex.Balanza
         private readonly NotifyIcon _icono;
         private readonly Lector _lector;
         private readonly Servidor _servidor;
-        private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext(); // el hilo del icono, para el globito
+        private readonly SynchronizationContext _ui = new WindowsFormsSynchronizationContext(); // el hilo del icono, para pintarlo y para el globito
 
         private Icon _icoOn, _icoOff;
         private MenuItem _menuPuerto, _menuEstado, _menuActivar, _menuPrueba;
@@ -27,7 +27,7 @@ namespace Evvodex.Balanza
             _icoOff = CargarIcono("balanza-off.ico");
 
             _lector = new Lector(_cfg);
-            _lector.Cambio += PintarIcono;
+            _lector.Cambio += () => _ui.Post(d => PintarIcono(), null);   // el icono se pinta en su propio hilo
 
             _icono = new NotifyIcon();
             _icono.Icon = _icoOff;
