@@ -65,22 +65,28 @@ namespace Evvodex.Balanza
             try
             {
                 var t = "{\n"
-                    + "  \"puerto\": \"" + (Puerto ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
+                    + "  \"puerto\": \"" + Escapar(Puerto ?? "") + "\",\n"
                     + "  \"baudios\": " + Baudios + ",\n"
                     + "  \"http\": " + Http + ",\n"
                     + "  \"automatico\": " + (Automatico ? "true" : "false") + ",\n"
-                    + "  \"patron\": \"" + (Patron ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
+                    + "  \"patron\": \"" + Escapar(Patron ?? "") + "\",\n"
                     + "  \"instalarRustDesk\": " + (InstalarRustDesk ? "true" : "false") + ",\n"
-                    + "  \"rustdeskUrl\": \"" + (RustDeskUrl ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
+                    + "  \"rustdeskUrl\": \"" + Escapar(RustDeskUrl ?? "") + "\",\n"
                     + "  \"empresa\": " + Empresa + ",\n"
                     + "  \"empresaNombre\": \"" + (EmpresaNombre ?? "").Replace("\\", "\\\\").Replace("\"", "'") + "\",\n"
                     + "  \"red\": " + (Red ? "true" : "false") + ",\n"
-                    + "  \"usuario\": \"" + (Usuario ?? "admin").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\n"
-                    + "  \"clave\": \"" + (Clave ?? "admin").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"\n"
+                    + "  \"usuario\": \"" + Escapar(Usuario ?? "admin") + "\",\n"
+                    + "  \"clave\": \"" + Escapar(Clave ?? "admin") + "\"\n"
                     + "}\n";
                 File.WriteAllText(Ruta(), t, new UTF8Encoding(false));
             }
             catch { }
+        }
+
+        // Un texto dentro de las comillas del JSON: la barra y la comilla van escapadas.
+        private static string Escapar(string s)
+        {
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }
